@@ -64,7 +64,12 @@ namespace TorvaRo.Tests
 
         private Tuple<int, string> Run(params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", Exe + " " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = _work };
+            return Start("mono", Exe + " " + string.Join(" ", args));
+        }
+
+        private Tuple<int, string> Start(string file, string args)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = _work };
             psi.EnvironmentVariables["MONO_PATH"] = Path.Combine(Root, "build", "wmi");
             psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs") + ":" + psi.EnvironmentVariables["PATH"];
             foreach (var kv in _env) psi.EnvironmentVariables[kv.Key] = kv.Value;
@@ -208,14 +213,9 @@ namespace TorvaRo.Tests
         {
             string exe = Path.Combine(_work, "agent.exe");
             File.Copy(Exe, exe);
-            var psi = new ProcessStartInfo("runuser", "-u nobody -- mono " + exe + " --install --token=T --quiet") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = _work };
-            using (var p = Process.Start(psi))
-            {
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                Assert.NotEqual(0, p.ExitCode);
-                Assert.Contains("Administ", output);
-            }
+            var result = Start("runuser", "-u nobody -- mono " + exe + " --install --token=T --quiet");
+            Assert.NotEqual(0, result.Item1);
+            Assert.Contains("Administ", result.Item2);
             Assert.False(File.Exists(_installed));
             Assert.False(File.Exists(ScRecord));
         }

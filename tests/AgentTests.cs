@@ -200,8 +200,9 @@ namespace TorvaRo.Tests
             Assert.True(ServiceRunning());
             WaitFor(() => CheckIns("1.0.0").Count == 1, 30);
 
-            Assert.Equal(0, Run("--uninstall", "--quiet").Item1);
-            Assert.False(File.Exists(_installed));
+            // As Programs and Features does: the installed exe removes itself.
+            Assert.Equal(0, Start("mono", _installed + " --uninstall --quiet").Item1);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(_installed)));
             Assert.False(File.Exists(ScRecord));
             Assert.False(ServiceRunning());
             Assert.False(Directory.Exists(AssetRunner.DataDir));

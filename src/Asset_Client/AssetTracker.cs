@@ -138,7 +138,7 @@ namespace TorvaRo
             private CheckBox chkProbe;
             private Label title;
             private Label sub;
-            private Label l1, l2, l3;
+            private Label lblApi, lblToken, lblGroup;
             private Label lblStatus;
             private Button btnInstall;
             private Button btnTest;
@@ -187,13 +187,13 @@ namespace TorvaRo
                     }
                 };
                 sub = new Label() { ForeColor = System.Drawing.Color.LightGray, Location = new System.Drawing.Point(20, 44), AutoSize = true };
-                l1 = new Label() { Location = new System.Drawing.Point(20, 80), AutoSize = true };
+                lblApi = new Label() { Location = new System.Drawing.Point(20, 80), AutoSize = true };
                 txtApi = new TextBox() { Text = cfg.api_url, Location = new System.Drawing.Point(20, 98), Width = 430, BackColor = System.Drawing.Color.FromArgb(30, 41, 59), ForeColor = System.Drawing.Color.White, BorderStyle = BorderStyle.FixedSingle };
 
-                l2 = new Label() { Location = new System.Drawing.Point(20, 130), AutoSize = true };
+                lblToken = new Label() { Location = new System.Drawing.Point(20, 130), AutoSize = true };
                 txtToken = new TextBox() { Text = string.IsNullOrWhiteSpace(cfg.org_token) ? "ORG_TOKEN_PLACEHOLDER" : cfg.org_token, Location = new System.Drawing.Point(20, 148), Width = 210, BackColor = System.Drawing.Color.FromArgb(30, 41, 59), ForeColor = System.Drawing.Color.White, BorderStyle = BorderStyle.FixedSingle };
 
-                l3 = new Label() { Location = new System.Drawing.Point(245, 130), AutoSize = true };
+                lblGroup = new Label() { Location = new System.Drawing.Point(245, 130), AutoSize = true };
                 txtGroup = new TextBox() { Text = string.IsNullOrWhiteSpace(cfg.group_name) ? "Matriz" : cfg.group_name, Location = new System.Drawing.Point(245, 148), Width = 205, BackColor = System.Drawing.Color.FromArgb(30, 41, 59), ForeColor = System.Drawing.Color.White, BorderStyle = BorderStyle.FixedSingle };
 
                 chkProbe = new CheckBox() { Checked = cfg.probe_enabled, Location = new System.Drawing.Point(20, 182), AutoSize = true };
@@ -236,7 +236,7 @@ namespace TorvaRo
 
                 lblStatus = new Label() { ForeColor = System.Drawing.Color.SkyBlue, Location = new System.Drawing.Point(20, 270), AutoSize = true };
 
-                this.Controls.AddRange(new Control[] { title, cmbLang, sub, l1, txtApi, l2, txtToken, l3, txtGroup, chkProbe, btnInstall, btnTest, btnUninstall, lblStatus });
+                this.Controls.AddRange(new Control[] { title, cmbLang, sub, lblApi, txtApi, lblToken, txtToken, lblGroup, txtGroup, chkProbe, btnInstall, btnTest, btnUninstall, lblStatus });
                 ApplyLanguage();
             }
 
@@ -251,9 +251,9 @@ namespace TorvaRo
                 this.Text = AssetI18n.T("form_title");
                 title.Text = AssetI18n.T("header_title");
                 sub.Text = AssetI18n.T("header_sub");
-                l1.Text = AssetI18n.T("lbl_api");
-                l2.Text = AssetI18n.T("lbl_token");
-                l3.Text = AssetI18n.T("lbl_group");
+                lblApi.Text = AssetI18n.T("lbl_api");
+                lblToken.Text = AssetI18n.T("lbl_token");
+                lblGroup.Text = AssetI18n.T("lbl_group");
                 chkProbe.Text = AssetI18n.T("chk_probe");
                 btnInstall.Text = AssetI18n.T("btn_install");
                 btnTest.Text = AssetI18n.T("btn_test");

@@ -91,11 +91,11 @@ namespace TorvaRo
 
             if (mode == "--install")
             {
-                string t = GetArgValue(args, "--token=");
-                string g = GetArgValue(args, "--group=");
-                string a = GetArgValue(args, "--api=");
-                bool p = Array.Exists(args, x => x.Equals("--probe", StringComparison.OrdinalIgnoreCase));
-                return AssetRunner.Install(t, g, a, p, isQuiet);
+                string token = GetArgValue(args, "--token=");
+                string group = GetArgValue(args, "--group=");
+                string api = GetArgValue(args, "--api=");
+                bool probe = Array.Exists(args, x => x.Equals("--probe", StringComparison.OrdinalIgnoreCase));
+                return AssetRunner.Install(token, group, api, probe, isQuiet);
             }
 
             if (mode == "--probe")
